@@ -1,0 +1,9 @@
+namespace App.Utilities
+{
+    public class IniFile
+    {                    
+        public IniFile()
+        { 
+        }
+    }
+}    

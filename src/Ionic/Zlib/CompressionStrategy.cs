@@ -1,0 +1,10 @@
+namespace Ionic.Zlib
+{
+        public enum CompressionStrategy
+        {
+                Default,
+                Filtered,
+                HuffmanOnly,
+        }
+
+}
