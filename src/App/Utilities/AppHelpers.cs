@@ -123,10 +123,20 @@ namespace App.Utilities
 
 		public static void zip(string path, Stream s)
 		{
+			zip(path, s, null);
 		}
 
 		public static void zip(string path, Stream s, string password)
 		{
+			using (Ionic.Zip.ZipFile zipfile = new Ionic.Zip.ZipFile()) {
+				zipfile.Password = password;
+				if (Directory.Exists(path)) {
+					zipfile.AddDirectory(path);
+				} else {
+					zipfile.AddFile(path, string.Empty);
+				}
+				zipfile.Save(s);
+			}
 		}
 		#endregion
 

@@ -3,7 +3,7 @@ using System;
 namespace App.Utilities
 {
     [Flags]
-    public enum xloglevel
+    public enum xloglevel : byte
     {
         none = 0,
         debug = 1,
