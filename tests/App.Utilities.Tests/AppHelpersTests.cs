@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using App.Utilities;
 using Ionic.Zip;
 using Xunit;
@@ -183,6 +184,11 @@ public class AppHelpersTests
         AppHelpers.append_bytes_to_file(file, Encoding.UTF8.GetBytes("one\n"));
         AppHelpers.append_bytes_to_file(file, Encoding.UTF8.GetBytes("二\n"));
         Assert.Equal(new[] { "one", "二" }, AppHelpers.read_all_lines(file, Encoding.UTF8));
+
+        string missing = Path.Combine(temp_dir(), "none", "lines.txt");
+        Task<Exception> append = Task.Run(() => Record.Exception(() => AppHelpers.append_bytes_to_file(missing, new byte[1])));
+        Assert.True(append.Wait(5000));
+        Assert.IsType<DirectoryNotFoundException>(append.Result);
     }
 
     [Title("titled")]
@@ -245,6 +251,9 @@ public class AppHelpersTests
 
         AssemblyTitleAttribute title = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyTitleAttribute>();
         Assert.Equal(title.Title, AppHelpers.app_title);
+        AppHelpers.app_title = "set title";
+        Assert.Equal("set title", AppHelpers.app_title);
+        AppHelpers.app_title = null;
     }
 
     [Fact]

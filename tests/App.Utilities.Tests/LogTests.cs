@@ -1,5 +1,7 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -9,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using App.Utilities;
+using Microsoft.CSharp;
 using Xunit;
 
 public class LogTests
@@ -195,6 +198,38 @@ public class LogTests
         Assert.Single(handled);
         Assert.Equal("handled", handled[0].exception.Message);
         Assert.True(handled[0].is_thread_exception);
+    }
+
+    [Fact]
+    public void a_program_saves_its_crash_and_survives_a_locked_report()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "logs"));
+        string lib = Path.Combine(dir, "App.Utilities.dll");
+        File.Copy(typeof(ErrorHandling).Assembly.Location, lib);
+        CompilerParameters options = new CompilerParameters(new[] { lib }, Path.Combine(dir, "program.exe")) { GenerateExecutable = true };
+        CompilerResults compiled = new CSharpCodeProvider().CompileAssemblyFromSource(options,
+            "using System; using System.IO; using System.Threading; using App.Utilities; static class program { static void Main(string[] args) {" +
+            " AppHelpers.app_run_type = app_run_type_enum.console; ErrorHandling.catch_unhandled_exception(false);" +
+            " if (args[1] == \"crash\") { new Thread(() => { throw new ApplicationException(args[0]); }).Start(); Thread.Sleep(10000); }" +
+            " using (File.Create(Path.Combine(AppHelpers.application_path, \"logs\", \"0-\" + DateTime.Now.ToString(\"yyyyMMdd\") + \"-\" + AppHelpers.app_proc_id + \".xerr\")))" +
+            " { ErrorHandling.save_exception(new ApplicationException(args[0])); Thread.Sleep(1000); } } }");
+        Assert.Empty(compiled.Errors);
+
+        string[] marks = { Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N") };
+        int[] exit_codes = new int[2];
+        for (int i = 0; i < 2; ++i)
+        {
+            using (Process program = Process.Start(new ProcessStartInfo(options.OutputAssembly, marks[i] + (i == 0 ? " crash" : " locked")) { UseShellExecute = false }))
+            {
+                Assert.True(program.WaitForExit(20000));
+                exit_codes[i] = program.ExitCode;
+            }
+        }
+        string[] saved = Directory.GetFiles(Path.Combine(dir, "logs"), "1-*.xerr").Select(File.ReadAllText).ToArray();
+        Assert.Contains(saved, text => text.Contains(marks[0]));
+        Assert.Contains(saved, text => text.Contains(marks[1]));
+        Assert.Equal(0, exit_codes[1]);
     }
 
     [Fact]

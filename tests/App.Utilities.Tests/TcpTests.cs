@@ -1,6 +1,8 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using App.Utilities;
 using Xunit;
 
@@ -64,6 +66,8 @@ public class TcpTests : IClassFixture<ustp_fixture>
         return port;
     }
 
+    private const byte ustp_version = 5;
+
     private ustpc client()
     {
         ustpc c = new ustpc("127.0.0.1", _server.Port);
@@ -105,6 +109,24 @@ public class TcpTests : IClassFixture<ustp_fixture>
         Assert.False(conn.Open());
         Assert.Equal((int)SocketError.ConnectionRefused, conn.ErrorCode);
         Assert.Equal("ConnectionRefused", conn.ErrorMessage);
+    }
+
+    [Fact]
+    public void listener_on_a_port_in_use_still_stops()
+    {
+        TcpListener held = new TcpListener(IPAddress.Any, 0);
+        held.Start();
+        try
+        {
+            tcpslistener<echo_server> listener = new tcpslistener<echo_server>();
+            listener.Start(((IPEndPoint)held.LocalEndpoint).Port);
+            Thread.Sleep(500);
+            Assert.True(Task.Run(() => listener.Stop()).Wait(5000));
+        }
+        finally
+        {
+            held.Stop();
+        }
     }
 
     [Fact]
@@ -167,5 +189,40 @@ public class TcpTests : IClassFixture<ustp_fixture>
 
         Assert.False(c.getstringres("HandleRequest"));
         c.Close();
+    }
+
+    [Fact]
+    public void ustp_direct_and_keepalive_fail_on_a_failed_or_missing_reply()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task server = Task.Run(() =>
+        {
+            using (Socket s = listener.AcceptSocket())
+            {
+                byte[] request = new byte[2];
+                s.Receive(request);
+                s.Send(new byte[] { ustp_version, 255 });
+                s.Receive(request);
+                s.Send(new byte[] { ustp_version, 0 });
+            }
+        });
+        try
+        {
+            ustpc c = new ustpc("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            Assert.False(c.use_direct());
+            Assert.Equal((int)tcpcs_error_code.general, c.ErrorCode);
+            Assert.True(c.keepalive(), c.ErrorMessage);
+
+            Assert.True(server.Wait(5000));
+            listener.Stop();
+            Assert.False(c.keepalive());
+            Assert.False(c.keepalive());
+            c.Close();
+        }
+        finally
+        {
+            listener.Stop();
+        }
     }
 }

@@ -100,6 +100,7 @@ namespace App.Utilities
 				using (Image src_image = Image.FromFile(srcimagepath)) {
 					Image dst_image = src_image.GetThumbnailImage(width, height, () => { return false; }, IntPtr.Zero);
 					dst_image.Save(dstimagepath, System.Drawing.Imaging.ImageFormat.Jpeg);
+					dst_image.Dispose();
 				}
 			} catch {
 				File.Copy(srcimagepath, dstimagepath, true);
@@ -142,7 +143,7 @@ namespace App.Utilities
 
 		#region io
 		//
-		// wait to completion
+		// wait to completion while the file is in use
 		//
 		public static void append_bytes_to_file(string path, byte[] buffer)
 		{
@@ -153,7 +154,9 @@ namespace App.Utilities
 						fs.Close();
 						return;
 					}
-				} catch {
+				} catch (DirectoryNotFoundException) {
+					throw;
+				} catch (IOException) {
 				}
 			}
 		}
@@ -229,8 +232,10 @@ namespace App.Utilities
 
 		public static string read_string_x2(this Stream s, Encoding encoding)
 		{
-			ushort num = s.read_uint16();
-			byte[] buffer = new byte[num];
+			byte[] b = new byte[2];
+			if (!s.read(b))
+				return null;
+			byte[] buffer = new byte[BitConverter.ToUInt16(b, 0)];
 			if (!s.read(buffer))
 				return null;
 			return encoding.GetString(buffer);
@@ -243,7 +248,10 @@ namespace App.Utilities
 
 		public static string read_string_x4(this Stream s, Encoding encoding)
 		{
-			int length = s.read_int32();
+			byte[] b = new byte[4];
+			if (!s.read(b))
+				return null;
+			int length = BitConverter.ToInt32(b, 0);
 			if (length < 0)
 				return null;
 			MemoryStream ms = new MemoryStream();
@@ -581,6 +589,7 @@ namespace App.Utilities
 			PerformanceCounter pf = new PerformanceCounter("Process",
 				"Creating Process ID", idxname);
 			int pid = (int)pf.NextValue();
+			pf.Dispose();
 			try {
 				return Process.GetProcessById(pid);
 			} catch (ArgumentException) {
@@ -597,6 +606,7 @@ namespace App.Utilities
 				PerformanceCounter pf = new PerformanceCounter("Process",
 					"ID Process", idxname);
 				int pid2 = (int)pf.NextValue();
+				pf.Dispose();
 				if (pid2 == pid) return idxname;
 			}
 			return null;
@@ -607,6 +617,7 @@ namespace App.Utilities
 		{
 			get
 			{
+				if (_app_title != null) return _app_title;
 				Assembly asm = Assembly.GetEntryAssembly();
 				AssemblyTitleAttribute title = get_attribute<AssemblyTitleAttribute>(asm, false);
 				if (null != title) {
@@ -826,7 +837,12 @@ namespace App.Utilities
 		public static Socket create_tcp_socket(EndPoint ep)
 		{
 			Socket socket = create_tcp_socket();
-			socket.Connect(ep);
+			try {
+				socket.Connect(ep);
+			} catch {
+				socket.Close();
+				throw;
+			}
 			return socket;
 		}
 
@@ -859,7 +875,9 @@ namespace App.Utilities
 
 		public static IPEndPoint create_ipendpoint(string iporhost, int port)
 		{
-			return new IPEndPoint(Dns.GetHostEntry(iporhost).AddressList[0], port);
+			// omit IPv6 where the host has an IPv4 address: the sockets here are IPv4
+			IPAddress[] addrs = Dns.GetHostEntry(iporhost).AddressList;
+			return new IPEndPoint(Array.Find(addrs, addr => addr.AddressFamily == AddressFamily.InterNetwork) ?? addrs[0], port);
 		}
 
 		public static NetworkStream create_socket_stream(IPEndPoint ep)
@@ -1066,8 +1084,9 @@ namespace App.Utilities
 		public static string get_title(this Enum e)
 		{
 			string name = e.ToString();
-			object[] fis = e.GetType().GetMember(name)[0].
-				GetCustomAttributes(typeof(TitleAttribute), false);
+			MemberInfo[] mis = e.GetType().GetMember(name);
+			object[] fis = (mis.Length == 0) ? new object[0] :
+				mis[0].GetCustomAttributes(typeof(TitleAttribute), false);
 			if (fis.Length > 0) {
 				return (fis[0] as TitleAttribute).Title;
 			}
@@ -1156,7 +1175,7 @@ namespace App.Utilities
 				}
 				string name = line.Substring(0, pos).Trim();
 				string value = line.Substring(pos + 1).Trim();
-				_dic.Add(name, value);
+				_dic[name] = value;
 			}
 		}
 	}

@@ -131,7 +131,8 @@ namespace App.Utilities
         private static void default_exception_handler(exception_state state)
         {
             if (is_ignorable(state)) return;
-            save_exception(state.exception);
+            if (state.is_thread_exception) save_exception(state.exception);
+            else save_ex_worker(state);
             if (handle_exception != null)
             {
                 handle_exception(state);
@@ -186,19 +187,26 @@ namespace App.Utilities
             string md5 = AppHelpers.md5(msg);
             string msgfile = "1-" + md5 + ".xerr";
             string msgpath = Path.Combine(logspath, msgfile);
-            if (!File.Exists(msgpath))
+            try
             {
-                try
+                if (!File.Exists(msgpath))
                 {
-                    write_ex_msg(msgpath, msg);
+                    try
+                    {
+                        write_ex_msg(msgpath, msg);
+                    }
+                    catch (DirectoryNotFoundException)
+                    {
+                        Directory.CreateDirectory(logspath);
+                        write_ex_msg(msgpath, msg);
+                    }
                 }
-                catch (DirectoryNotFoundException)
-                {
-                    Directory.CreateDirectory(logspath);
-                    write_ex_msg(msgpath, msg);
-                }
+                write_ex_stat(logspath, md5);
             }
-            write_ex_stat(logspath, md5);
+            catch (Exception)
+            {
+                // a report that cannot be written must not end the program
+            }
         }
 
         private static void get_ex_json(Exception ex, StringBuilder sb, ref int depth)

@@ -15,7 +15,7 @@ namespace App.Utilities
 
         public static int revision_number
         {
-            get { return (DateTime.Now.Hour * 24 * 60) + (DateTime.Now.Minute); }
+            get { return (DateTime.Now.Hour * 60) + (DateTime.Now.Minute); }
         }
         
         public const int netlog_server_port_start = 7710;

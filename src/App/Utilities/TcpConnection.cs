@@ -196,6 +196,10 @@ namespace App.Utilities
                     {
                         se = se_;
                     }
+                    else
+                    {
+                        se = SocketError.Success;
+                    }
                 }
                 finally
                 {
@@ -229,6 +233,7 @@ namespace App.Utilities
             SocketError se = SocketError.SocketError;
             for (int i = 0; i < try_connect_times; i++)
             {
+                if (BaseSocket != null) BaseSocket.Close();
                 set_socket(null);
                 se = do_connect();
                 if (se == SocketError.Success)

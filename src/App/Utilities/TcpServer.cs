@@ -87,6 +87,7 @@ namespace App.Utilities
 
         public void Start(int port)
         {
+            _pendingExit = false;
             ThreadPool.QueueUserWorkItem(this._start, port);
         }
         
@@ -121,8 +122,18 @@ namespace App.Utilities
             _listenSocket = AppHelpers.create_tcp_socket();
 
             IPEndPoint local_ep = new IPEndPoint(IPAddress.Any, (int)state);
-            _listenSocket.Bind(local_ep);
-            _listenSocket.Listen(_default_back_log);
+            try
+            {
+                _listenSocket.Bind(local_ep);
+                _listenSocket.Listen(_default_back_log);
+            }
+            catch (SocketException ex)
+            {
+                ErrorHandling.save_exception(ex);
+                _listenSocket.Close();
+                this.IsExited = true;
+                return;
+            }
 
             Log.write(xloglevel.notice, "Socket listening at {0}...", _listenSocket.LocalEndPoint);
 

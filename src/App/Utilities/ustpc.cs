@@ -44,12 +44,12 @@ namespace App.Utilities
             try
             {
                 AppHelpers.write(this.BaseStream, this._memory_send);
-                AppHelpers.read(this.BaseStream, this._buffer, 0, 2);
+                if (!AppHelpers.read(this.BaseStream, this._buffer, 0, 2)) return this.set_error(1, "网络读取错误1。");
             }
-            catch (SocketException e)
+            catch (IOException e)
             {
                 ErrorHandling.save_exception(e);
-                return this.set_error(e.SocketErrorCode);
+                return this.set_error(tcpcs_error_code.general, e.Message);
             }
             if (_buffer[0] != ustpcs._version) return this.set_error(tcpcs_error_code.invalid_version);
 
@@ -70,13 +70,16 @@ namespace App.Utilities
             try
             {
                 AppHelpers.write(this.BaseStream, this._memory_send);
-                AppHelpers.read(this.BaseStream, this._buffer, 0, 2);
+                if (!AppHelpers.read(this.BaseStream, this._buffer, 0, 2)) return this.set_error(1, "网络读取错误1。");
             }
-            catch (SocketException e)
+            catch (IOException e)
             {
                 ErrorHandling.save_exception(e);
-                return this.set_error(e.SocketErrorCode);
+                return this.set_error(tcpcs_error_code.general, e.Message);
             }
+            if (_buffer[0] != ustpcs._version) return this.set_error(tcpcs_error_code.invalid_version);
+
+            if (_buffer[1] != 0x00) return this.set_error(tcpcs_error_code.general);
 
             this.Reader = this.BaseStream;
             this.Writer = this.BaseStream;
@@ -154,11 +157,12 @@ namespace App.Utilities
                     AppHelpers.write(this.BaseStream, this._memory_send);
                     break;
                 }
-                catch (SocketException e)
+                catch (IOException e)
                 {
                     ErrorHandling.save_exception(e);
-                    if (i == this.try_getres_times - 1) return this.set_error(e.SocketErrorCode);
+                    if (i == this.try_getres_times - 1) return this.set_error(tcpcs_error_code.general, e.Message);
 
+                    this.BaseSocket.Close();
                     this.set_socket(null);
                     se = this.try_connect();
                     if (se != SocketError.Success) return this.set_error(se);
