@@ -43,12 +43,12 @@ namespace App.Utilities
             }
             else if ( text != null )
             {
-                Log.write(_go_level, "-- {0,-8}{1,6} {2}", go.title, (DateTime.Now.Ticks - go.ticks) / 10000L, text);
+                Log.write(_go_level, "-- {0,-8}{1,6} {2}", go.title, (DateTime.Now.Ticks - go.ticks) / TimeSpan.TicksPerMillisecond, text);
                 go.ticks = DateTime.Now.Ticks;
             }
             else
             {
-                Log.write(_go_level, "<< {0,-8}{1,6}", go.title, (DateTime.Now.Ticks - go.ticks) / 10000L);
+                Log.write(_go_level, "<< {0,-8}{1,6}", go.title, (DateTime.Now.Ticks - go.ticks) / TimeSpan.TicksPerMillisecond);
                 _go_infos.Pop();
             }
         }

@@ -136,7 +136,7 @@ namespace App.Utilities
         /// <param name="text">日志内容。</param>
         public static void write(string text)
         {
-            _write_handler(xloglevel.debug, text);
+            _write_handler(_default_write_level, text);
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace App.Utilities
         /// <param name="args">字符串参数。</param>
         public static void write(string format, params object[] args)
         {
-            _write_handler(xloglevel.debug, string.Format(format, args));
+            _write_handler(_default_write_level, string.Format(format, args));
         }
 
         public static void write(xloglevel level, string text)
@@ -231,7 +231,7 @@ namespace App.Utilities
             return false;
         }
 
-        private static xpool<xlogwriteeventargs> _args = new xpool<xlogwriteeventargs>(3);
+        private static xpool<xlogwriteeventargs> _args = new xpool<xlogwriteeventargs>(_default_args_pool_length);
     }
 
     public class xlogwriteeventargs : EventArgs

@@ -53,7 +53,7 @@ namespace App.Utilities
             }
             if (_buffer[0] != ustpcs._version) return this.set_error(tcpcs_error_code.invalid_version);
 
-            if (_buffer[1] != 0x00) return this.set_error(tcpcs_error_code.general);
+            if (_buffer[1] != ustpcs._successstatus) return this.set_error(tcpcs_error_code.general);
 
             return this.set_error();
         }
@@ -79,7 +79,7 @@ namespace App.Utilities
             }
             if (_buffer[0] != ustpcs._version) return this.set_error(tcpcs_error_code.invalid_version);
 
-            if (_buffer[1] != 0x00) return this.set_error(tcpcs_error_code.general);
+            if (_buffer[1] != ustpcs._successstatus) return this.set_error(tcpcs_error_code.general);
 
             this.Reader = this.BaseStream;
             this.Writer = this.BaseStream;
@@ -180,7 +180,7 @@ namespace App.Utilities
             this.Reader = ustpcs.parse_buffer_stream(this._buffer, flags1, this.BaseStream, ref this._memory_input, ref this._memory_encrypt, ref this._memory_compress);
             if (this.Reader == null) return this.set_error(1, "网络读取错误3。");
 
-            if (status != 0) // ustpcs._successstatus
+            if (status != ustpcs._successstatus)
             {
                 int code;
                 string message;
