@@ -110,9 +110,8 @@ namespace App.Utilities
 		public static void copy_stream(Stream src, Stream dst)
 		{
 			byte[] buffer = new byte[4096];
-			int size = buffer.Length;
 			int read;
-			while ((read = src.Read(buffer, 0, size)) > 0) {
+			while ((read = src.Read(buffer, 0, buffer.Length)) > 0) {
 				dst.Write(buffer, 0, read);
 			}
 		}

@@ -24,7 +24,7 @@ namespace App.Utilities
             _file_write_level = level;
            
             bool attached = check_write_handler("file_write_log");
-            if ((int)_file_write_level > 0)
+            if (_file_write_level > xloglevel.none)
             {
                 _file_exe_name = Path.GetFileNameWithoutExtension(AppHelpers.executable_path);
 
@@ -102,7 +102,7 @@ namespace App.Utilities
             }
 
             bool attached = check_write_handler("console_write_log");
-            if ((int)_console_write_level > 0)
+            if (_console_write_level > xloglevel.none)
             {
                 if (!attached)
                 {

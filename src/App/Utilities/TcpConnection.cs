@@ -316,7 +316,7 @@ namespace App.Utilities
                     if (KeepAlive)
                     {
                         byte[] net_alive_in = new byte[12];
-                        BitConverter.GetBytes((int)1).CopyTo(net_alive_in, 0);
+                        BitConverter.GetBytes(1).CopyTo(net_alive_in, 0);
                         BitConverter.GetBytes(30000).CopyTo(net_alive_in, 4);
                         BitConverter.GetBytes(30000).CopyTo(net_alive_in, 8);
                         BaseSocket.IOControl(IOControlCode.KeepAliveValues, net_alive_in, null);

@@ -148,7 +148,7 @@ namespace App.Utilities
                 }
                 
                 Socket remote = _listenSocket.Accept();
-                T work = _pool.Pop() as T;
+                T work = _pool.Pop();
 
                 work.set_socket(remote);
                 work.set_stream();

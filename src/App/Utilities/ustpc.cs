@@ -115,7 +115,6 @@ namespace App.Utilities
         private bool getstringres(bool useheaders, string method, object[] args)
         {
             Log.write("+ ustp.get >{0}<", method);
-            long time = DateTime.Now.Ticks;
 
             SocketError se = this.check_connect();
             if (se != SocketError.Success) return this.set_error(se, "无法连接服务器, 请检查网络设置。");
@@ -175,7 +174,7 @@ namespace App.Utilities
             int flag1 = this.BaseStream.ReadByte();
             if (flag1 == -1) return this.set_error(1, "网络读取错误2。");
             
-            BufferFrameFlag flags1 = (BufferFrameFlag)(byte)flag1;
+            BufferFrameFlag flags1 = (BufferFrameFlag)flag1;
 
             this.Reader = ustpcs.parse_buffer_stream(this._buffer, flags1, this.BaseStream, ref this._memory_input, ref this._memory_encrypt, ref this._memory_compress);
             if (this.Reader == null) return this.set_error(1, "网络读取错误3。");

@@ -91,7 +91,7 @@ namespace App.Utilities
         {
             long time1 = DateTime.Now.Ticks;
 
-            BufferFrameFlag flags = (BufferFrameFlag)(byte)this.BaseStream.ReadByte();
+            BufferFrameFlag flags = (BufferFrameFlag)this.BaseStream.ReadByte();
             if ((flags & BufferFrameFlag.unused) != 0) throw new TcpcsClientException(tcpcs_error_code.invalid_flag);
 
             this.Reader = ustpcs.parse_buffer_stream(this._buffer, flags, this.BaseStream, ref this._memory_input, ref this._memory_encrypt, ref this._memory_compress);
