@@ -529,8 +529,8 @@ namespace App.Utilities
 
 			// recursively print Array
 			if (obj is Array) {
-				foreach (object i in obj as Array)
-					print_raw(i, level + 1, router);
+				foreach (object item in obj as Array)
+					print_raw(item, level + 1, router);
 			}
 		}
 		#endregion
@@ -575,18 +575,18 @@ namespace App.Utilities
 		public static Process parent(this Process proc)
 		{
 			try {
-				return parent_x(parent_y(proc.Id));
+				return get_parent_process(get_process_instance_name(proc.Id));
 			} catch (Exception e) {
 				ErrorHandling.save_exception(e, true);
 				return null;
 			}
 		}
 
-		private static Process parent_x(string idxname)
+		private static Process get_parent_process(string instance_name)
 		{
-			if (idxname == null) return null;
+			if (instance_name == null) return null;
 			PerformanceCounter pf = new PerformanceCounter("Process",
-				"Creating Process ID", idxname);
+				"Creating Process ID", instance_name);
 			int pid = (int)pf.NextValue();
 			pf.Dispose();
 			try {
@@ -596,17 +596,17 @@ namespace App.Utilities
 			}
 		}
 
-		private static string parent_y(int pid)
+		private static string get_process_instance_name(int pid)
 		{
 			string proc_name = Process.GetProcessById(pid).ProcessName;
 			Process[] pall = Process.GetProcessesByName(proc_name);
 			for (int i = 0; i < pall.Length; ++i) {
-				string idxname = (i == 0) ? proc_name : proc_name + "#" + i;
+				string instance_name = (i == 0) ? proc_name : proc_name + "#" + i;
 				PerformanceCounter pf = new PerformanceCounter("Process",
-					"ID Process", idxname);
+					"ID Process", instance_name);
 				int pid2 = (int)pf.NextValue();
 				pf.Dispose();
-				if (pid2 == pid) return idxname;
+				if (pid2 == pid) return instance_name;
 			}
 			return null;
 		}
@@ -1084,10 +1084,10 @@ namespace App.Utilities
 		{
 			string name = e.ToString();
 			MemberInfo[] mis = e.GetType().GetMember(name);
-			object[] fis = (mis.Length == 0) ? new object[0] :
+			object[] titles = (mis.Length == 0) ? new object[0] :
 				mis[0].GetCustomAttributes(typeof(TitleAttribute), false);
-			if (fis.Length > 0) {
-				return (fis[0] as TitleAttribute).Title;
+			if (titles.Length > 0) {
+				return (titles[0] as TitleAttribute).Title;
 			}
 			return name;
 		}

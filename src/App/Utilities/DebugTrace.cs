@@ -19,43 +19,43 @@ namespace App.Utilities
 
         public static void Timing(string text, bool newblock)
         {
-            if (_go_infos == null)
+            if (_timings == null)
             {
-                _go_infos = new Stack<go_info>();
+                _timings = new Stack<timing_info>();
             }
-            if (!newblock && _go_infos.Count == 0) throw new InvalidOperationException ();
+            if (!newblock && _timings.Count == 0) throw new InvalidOperationException ();
 
-            go_info go;
+            timing_info timing;
             if (newblock)
             {
-                go = new go_info();
-                _go_infos.Push(go);
+                timing = new timing_info();
+                _timings.Push(timing);
             }
             else
             {
-                go = _go_infos.Peek();
+                timing = _timings.Peek();
             }
-            if (go.ticks == 0)
+            if (timing.ticks == 0)
             {
-                go.title = text;
-                Log.write(_go_level, ">> {0,-6}", go.title);
-                go.ticks = DateTime.Now.Ticks;
+                timing.title = text;
+                Log.write(_timing_level, ">> {0,-6}", timing.title);
+                timing.ticks = DateTime.Now.Ticks;
             }
             else if ( text != null )
             {
-                Log.write(_go_level, "-- {0,-8}{1,6} {2}", go.title, (DateTime.Now.Ticks - go.ticks) / TimeSpan.TicksPerMillisecond, text);
-                go.ticks = DateTime.Now.Ticks;
+                Log.write(_timing_level, "-- {0,-8}{1,6} {2}", timing.title, (DateTime.Now.Ticks - timing.ticks) / TimeSpan.TicksPerMillisecond, text);
+                timing.ticks = DateTime.Now.Ticks;
             }
             else
             {
-                Log.write(_go_level, "<< {0,-8}{1,6}", go.title, (DateTime.Now.Ticks - go.ticks) / TimeSpan.TicksPerMillisecond);
-                _go_infos.Pop();
+                Log.write(_timing_level, "<< {0,-8}{1,6}", timing.title, (DateTime.Now.Ticks - timing.ticks) / TimeSpan.TicksPerMillisecond);
+                _timings.Pop();
             }
         }
 
         public static void Timing(string text, xloglevel level)
         {
-            _go_level = level;
+            _timing_level = level;
             Timing(text, true);
         }
 
@@ -118,14 +118,14 @@ namespace App.Utilities
             }
         }
 
-        private class go_info
+        private class timing_info
         {
             public string title = null;
             public long ticks = 0;
         }
 
-        private static xloglevel _go_level = xloglevel.info;
-        private static Stack<go_info> _go_infos = null;
+        private static xloglevel _timing_level = xloglevel.info;
+        private static Stack<timing_info> _timings = null;
         private static StringBuilder _f_text = null;
         private static Process _f_proc = null;
         private static IntPtr _f_edit = IntPtr.Zero;

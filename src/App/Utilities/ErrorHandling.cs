@@ -277,7 +277,7 @@ namespace App.Utilities
         public class exception_state
         {
             /// <summary>
-            /// Exception Raise
+            /// Raised by the window thread (Application.ThreadException)
             /// </summary>
             public bool is_thread_exception
             {

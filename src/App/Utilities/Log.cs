@@ -259,10 +259,10 @@ namespace App.Utilities
             sb = new StringBuilder();
         }
 
-        public xlogwriteeventargs(xloglevel l, string t)
+        public xlogwriteeventargs(xloglevel level, string text)
         {
-            this.level = l;
-            this.text = t;
+            this.level = level;
+            this.text = text;
         }
     }
 }

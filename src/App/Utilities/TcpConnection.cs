@@ -169,7 +169,7 @@ namespace App.Utilities
             }
             else
             {
-                bool bak = BaseSocket.Blocking;
+                bool blocking = BaseSocket.Blocking;
                 try
                 {
                     BaseSocket.Blocking = true;
@@ -205,7 +205,7 @@ namespace App.Utilities
                 {
                     try
                     {
-                        BaseSocket.Blocking = bak;
+                        BaseSocket.Blocking = blocking;
                     }
                     catch (System.Exception ex)
                     {
@@ -298,17 +298,17 @@ namespace App.Utilities
             ErrorMessage = string.Empty;
             if (wait.WaitOne(connect_timeout))
             {
-                bool cn = false;
+                bool connected = false;
                 try
                 {
-                    cn = BaseSocket.Connected;
+                    connected = BaseSocket.Connected;
                 }
                 catch (System.Exception ex)
                 {
                     ErrorHandling.save_exception(ex, true);
                 }
                 
-                if (cn)
+                if (connected)
                 {
                     se = SocketError.Success;
                     set_stream();

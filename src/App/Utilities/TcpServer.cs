@@ -66,7 +66,7 @@ namespace App.Utilities
     }
 
     /// <summary>
-    /// tcpslist
+    /// Tcp Server Listener: runs a pooled T for each connection
     /// </summary>
     public class tcpslistener<T> : itcpslistener, itcpslistenerforserver where T : TcpServer, new()
     {
@@ -176,7 +176,7 @@ namespace App.Utilities
     }
 
     /// <summary>
-    /// itcplists
+    /// Tcp Server Listener
     /// </summary>
     public interface itcpslistener
     {

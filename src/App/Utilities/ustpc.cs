@@ -171,12 +171,12 @@ namespace App.Utilities
             byte status;
             if (!ustpcs.parse_response_header(this.BaseStream, out status, this._buffer)) return this.set_error(1, "网络读取错误1。");
 
-            int flag1 = this.BaseStream.ReadByte();
-            if (flag1 == -1) return this.set_error(1, "网络读取错误2。");
+            int response_flag = this.BaseStream.ReadByte();
+            if (response_flag == -1) return this.set_error(1, "网络读取错误2。");
             
-            BufferFrameFlag flags1 = (BufferFrameFlag)flag1;
+            BufferFrameFlag response_flags = (BufferFrameFlag)response_flag;
 
-            this.Reader = ustpcs.parse_buffer_stream(this._buffer, flags1, this.BaseStream, ref this._memory_input, ref this._memory_encrypt, ref this._memory_compress);
+            this.Reader = ustpcs.parse_buffer_stream(this._buffer, response_flags, this.BaseStream, ref this._memory_input, ref this._memory_encrypt, ref this._memory_compress);
             if (this.Reader == null) return this.set_error(1, "网络读取错误3。");
 
             if (status != ustpcs._successstatus)
