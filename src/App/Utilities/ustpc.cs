@@ -142,7 +142,7 @@ namespace App.Utilities
 
             Log.write(xloglevel.notice, ">{0}{1}<", method, useheaders ? ":" : string.Empty);
 
-            MemoryStream msout = ustpcs.build_buffer_stream(flags, this._memory_output, ref this._memory_encrypt, ref this._memory_encrypt);
+            MemoryStream msout = ustpcs.build_buffer_stream(flags, this._memory_output, ref this._memory_compress, ref this._memory_encrypt);
 
             ustpcs.build_request_header(ref this._memory_send, ustpcs._stringmethod);
             this._memory_send.WriteByte((byte)flags);
